@@ -141,6 +141,11 @@ namespace LHMMonitorAddon
 
         private static PipeSecurity CreatePipeSecurity()
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return null;
+            }
+
             PipeSecurity security = new PipeSecurity();
             security.SetSecurityDescriptorSddlForm("D:(A;;GA;;;SY)(A;;GA;;;BA)(A;;GA;;;OW)(A;;GA;;;AU)");
             return security;
