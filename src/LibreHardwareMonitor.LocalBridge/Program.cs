@@ -180,8 +180,7 @@ namespace LHMMonitorAddon
 
         private static byte[] BuildPayloadBytes(Computer computer)
         {
-            var payload = BuildPayload(computer);
-            string json = Serializer.Serialize(payload);
+            string json = Serializer.Serialize(BuildPayload(computer));
             return Utf8NoBom.GetBytes(json);
         }
 
